@@ -301,7 +301,7 @@ public class StickTest : Form
         logBox.AppendText(message + "\r\n");
     }
 
-    private void ApplyStickSettings(ref short x, ref short y, StickSettings settings)
+    internal static void ApplyStickSettings(ref short x, ref short y, StickSettings settings)
     {
         // X-Y入れ替え
         if (settings.SwapXY)

@@ -121,6 +121,12 @@ public class TrayApp : ApplicationContext
             }
         });
 
+        // アナログスティックテスト（動作中のデバイスがなければStickTestが自分で選ぶ）
+        tray.ContextMenuStrip.Items.Add("スティックテスト", null, (s, e) =>
+        {
+            new StickTest(controller?.CurrentDevice).ShowDialog();
+        });
+
         tray.ContextMenuStrip.Items.Add(new ToolStripSeparator());
         
         // 自動起動チェックボックス
