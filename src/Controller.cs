@@ -34,6 +34,9 @@ public class Controller : IDisposable
 
     public HidSharp.HidDevice? CurrentDevice { get; private set; }
 
+    // 読み取りやレポートの送信に失敗して変換が止まったときに、変換のスレッドから呼ばれる
+    public event Action<Exception>? Failed;
+
     public void Start(HidSharp.HidDevice? device)
     {
         // 指定がなければ最初に見つかったジョイスティックインターフェースを使用
@@ -103,7 +106,11 @@ public class Controller : IDisposable
                 xbox.SubmitReport();
             }
             catch (TimeoutException) { }
-            catch { break; }
+            catch (Exception ex)
+            {
+                Failed?.Invoke(ex);
+                break;
+            }
         }
     }
 

@@ -189,6 +189,12 @@ public class MappingConfig : Form
             {
                 mapping = new ButtonMapping();
                 UpdateLabels();
+                leftInvertX.Checked = mapping.LeftStick.InvertX;
+                leftInvertY.Checked = mapping.LeftStick.InvertY;
+                leftSwapXY.Checked = mapping.LeftStick.SwapXY;
+                rightInvertX.Checked = mapping.RightStick.InvertX;
+                rightInvertY.Checked = mapping.RightStick.InvertY;
+                rightSwapXY.Checked = mapping.RightStick.SwapXY;
             }
         };
         btnPanel.Controls.Add(btnReset);

@@ -186,6 +186,17 @@ public class TrayApp : ApplicationContext
             try
             {
                 controller = new Controller();
+                // 変換が途中で止まったら（デバイスが抜かれたなど）停止の状態に戻して知らせる
+                var started = controller;
+                var ui = SynchronizationContext.Current;
+                started.Failed += ex => ui.Post(_ =>
+                {
+                    if (controller == started)
+                    {
+                        ToggleController(showNotification: false);
+                        tray.ShowBalloonTip(2000, "エラー", $"X-INPUTが停止しました: {ex.Message}", ToolTipIcon.Error);
+                    }
+                }, null);
                 controller.Start(selectedDevice);
                 startStopItem.Text = "X-INPUTを停止";
                 
@@ -214,6 +225,9 @@ public class TrayApp : ApplicationContext
             }
             catch (Exception ex)
             {
+                // 開始できなかったコントローラーは破棄し、次のクリックで開始からやり直す
+                controller?.Dispose();
+                controller = null;
                 if (showNotification)
                 {
                     MessageBox.Show($"エラー: {ex.Message}\n\n詳細: {ex.StackTrace}", 

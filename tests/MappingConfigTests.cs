@@ -28,4 +28,22 @@ public class MappingConfigTests
         Assert.Equal(9, ButtonMapping.Load(new DeviceInfo(device).GetUniqueId()).XInputToDirectInput["B"]);
         Assert.Equal(1, ButtonMapping.Load(new DeviceInfo(other).GetUniqueId()).XInputToDirectInput["B"]);
     }
+
+    [Fact]
+    public void ResetToDefaults_AlsoClearsStickCheckBoxes()
+    {
+        using var devices = new TestDevices();
+        using var form = new MappingConfig(devices.Add("pad1"));
+        form.Show();
+        var invertX = TestDevices.AllControls(form).OfType<CheckBox>().First();
+        invertX.Checked = true;
+
+        // 確認に「はい」（最初のボタン）で答える
+        using var yes = new System.Windows.Forms.Timer { Interval = 100 };
+        yes.Tick += (s, e) => Application.OpenForms.Cast<Form>().Where(f => f != form).ToList().ForEach(f => TestDevices.AllControls(f).OfType<Button>().First().PerformClick());
+        yes.Start();
+        TestDevices.AllControls(form).OfType<Button>().Single(b => b.Text == "デフォルトに戻す").PerformClick();
+
+        Assert.False(invertX.Checked);
+    }
 }

@@ -40,6 +40,12 @@ internal sealed class TestDevices : IDisposable
         return HidSharp.DeviceList.Local.GetHidDevices().Single(d => d.DevicePath.Contains("#" + name + "#"));
     }
 
+    // NAME.device を消す（デバイスを抜く）
+    public void Remove(string name)
+    {
+        File.Delete(Path.Combine(folder, name + ".device"));
+    }
+
     // 入力レポート（[1..4] ボタン, [7] X, [9] Y, [11] Z, [13] RZ）を NAME.reports に追記する
     public void Send(string name, uint buttons, byte x = 0x80, byte y = 0x80, byte z = 0x80, byte rz = 0x80)
     {

@@ -1,5 +1,6 @@
 // HidSharp パッケージの代役（MH-Device本体のないWindows以外の環境用）。
 // 開いた後に NAME.reports へ追記された行（16進のバイト列）を、Read 1回につき1レポートとして返す。
+// NAME.device が消えると（デバイスが抜かれると）Read は IOException になる。
 namespace HidSharp;
 
 public class HidStream
@@ -22,6 +23,10 @@ public class HidStream
         var deadline = DateTime.UtcNow.AddMilliseconds(ReadTimeout);
         while (!closed)
         {
+            if (!File.Exists(Path.ChangeExtension(reportsFile, ".device")))
+            {
+                throw new IOException("デバイスが取り外されました");
+            }
             var line = NextLine();
             if (line != null)
             {
