@@ -116,7 +116,7 @@ public class Controller : IDisposable
 
     private static short ToAxis(byte raw)
     {
-        return (short)Math.Max(-32768, Math.Min(32767, raw * 257 - 32768));
+        return (short)Math.Max(short.MinValue, Math.Min(short.MaxValue, raw * 257 - 32768));
     }
 
     public void Dispose()

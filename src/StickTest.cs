@@ -216,10 +216,10 @@ public class StickTest : Form
                         lastRZ = (ushort)(lastRawRZ * 257);
 
                         // Xbox 360用に変換
-                        lastXboxLX = (short)Math.Max(-32768, Math.Min(32767, lastX - 32768));
-                        lastXboxLY = (short)Math.Max(-32768, Math.Min(32767, lastY - 32768));
-                        lastXboxRX = (short)Math.Max(-32768, Math.Min(32767, lastRZ - 32768));
-                        lastXboxRY = (short)Math.Max(-32768, Math.Min(32767, lastZ - 32768));
+                        lastXboxLX = (short)Math.Max(short.MinValue, Math.Min(short.MaxValue, lastX - 32768));
+                        lastXboxLY = (short)Math.Max(short.MinValue, Math.Min(short.MaxValue, lastY - 32768));
+                        lastXboxRX = (short)Math.Max(short.MinValue, Math.Min(short.MaxValue, lastRZ - 32768));
+                        lastXboxRY = (short)Math.Max(short.MinValue, Math.Min(short.MaxValue, lastZ - 32768));
                         
                         // デバイス設定を適用
                         if (hidDevice != null)
@@ -314,13 +314,13 @@ public class StickTest : Form
         // X反転
         if (settings.InvertX)
         {
-            x = (short)Math.Max(-32768, Math.Min(32767, -x));
+            x = (short)Math.Max(short.MinValue, Math.Min(short.MaxValue, -x));
         }
         
         // Y反転
         if (settings.InvertY)
         {
-            y = (short)Math.Max(-32768, Math.Min(32767, -y));
+            y = (short)Math.Max(short.MinValue, Math.Min(short.MaxValue, -y));
         }
     }
 
