@@ -71,7 +71,7 @@ public class StickTest : Form
             {
                 // すべてのMH-Deviceインターフェースを列挙
                 var devices = HidSharp.DeviceList.Local.GetHidDevices();
-                var openableDevices = new System.Collections.Generic.List<HidSharp.HidDevice>();
+                var openableDevices = new List<HidSharp.HidDevice>();
                 
                 Log("=== 検出されたMH-Deviceインターフェース ===");
                 foreach (var dev in devices)

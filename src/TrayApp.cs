@@ -15,7 +15,7 @@ public class TrayApp : ApplicationContext
         settings = AppSettings.Load();
         
         // アイコンを読み込み
-        System.Drawing.Icon? appIcon = null;
+        Icon? appIcon = null;
         try
         {
             // 埋め込みリソースから読み込みを試みる
@@ -25,7 +25,7 @@ public class TrayApp : ApplicationContext
             {
                 if (stream != null)
                 {
-                    appIcon = new System.Drawing.Icon(stream);
+                    appIcon = new Icon(stream);
                 }
             }
             
@@ -35,7 +35,7 @@ public class TrayApp : ApplicationContext
                 var iconPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "app.ico");
                 if (File.Exists(iconPath))
                 {
-                    appIcon = new System.Drawing.Icon(iconPath);
+                    appIcon = new Icon(iconPath);
                 }
             }
         }
